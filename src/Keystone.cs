@@ -1,14 +1,20 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
 using UnityEngine;
 
 namespace Keystone
 {
     // The maker's small settings kit: a mod registers under its name with its toggles and sliders,
-    // and may hand it a panel of its own to draw under them.
+    // and may hand it a panel of its own to draw under them. A value chosen in the window is kept in
+    // a plain text file, a line each: mod, key and value, tab apart.
     public static class Kit
     {
-        static readonly Dictionary<string, Mod> mods = new Dictionary<string, Mod>();
+        internal static readonly Dictionary<string, Mod> mods = new Dictionary<string, Mod>();
+        public static readonly string SavedFile = Path.Combine(
+            Path.GetDirectoryName(typeof(Kit).Assembly.Location), "PluginData", "Keystone.txt");
 
         // A new registration under a name takes the old one's place.
         public static Mod Register(string name, string version, string description) =>
@@ -16,6 +22,33 @@ namespace Keystone
 
         // The mod registered under the name, or null.
         public static Mod Find(string name) => mods.TryGetValue(name, out Mod mod) ? mod : null;
+
+        // The values saved, by mod and key; a missing or unreadable file means none.
+        static Dictionary<string, string> Saved()
+        {
+            var values = new Dictionary<string, string>();
+            try
+            {
+                foreach (string line in File.ReadAllLines(SavedFile))
+                {
+                    int cut = line.LastIndexOf('\t');
+                    values[line.Substring(0, cut)] = line.Substring(cut + 1);
+                }
+            }
+            catch (Exception) { values.Clear(); }
+            return values;
+        }
+
+        internal static string Saved(string mod, string key) =>
+            Saved().TryGetValue(mod + "\t" + key, out string value) ? value : null;
+
+        internal static void Save(string mod, string key, string value)
+        {
+            Dictionary<string, string> values = Saved();
+            values[mod + "\t" + key] = value;
+            Directory.CreateDirectory(Path.GetDirectoryName(SavedFile));
+            File.WriteAllLines(SavedFile, values.Select(v => v.Key + "\t" + v.Value));
+        }
     }
 
     public sealed class Mod
@@ -32,11 +65,14 @@ namespace Keystone
             Description = description;
         }
 
-        public Toggle Toggle(string key, string label, bool value, string tip) =>
-            Add(new Toggle(key, label, value, tip));
+        // Each setting starts at the value saved for it, else at the value given.
+        public Toggle Toggle(string key, string label, bool value, string tip) => Add(new Toggle(key, label,
+            bool.TryParse(Kit.Saved(Name, key), out bool saved) ? saved : value, tip));
 
         public Slider Slider(string key, string label, float value, float min, float max, string unit,
-            int decimals, string tip) => Add(new Slider(key, label, value, min, max, unit, decimals, tip));
+            int decimals, string tip) => Add(new Slider(key, label, float.TryParse(Kit.Saved(Name, key),
+            NumberStyles.Float, CultureInfo.InvariantCulture, out float saved) ? saved : value, min, max,
+            unit, decimals, tip));
 
         T Add<T>(T setting) where T : Setting
         {
@@ -55,6 +91,9 @@ namespace Keystone
             Label = label;
             Tip = tip;
         }
+
+        // Draws the setting in the window; a value changed there is saved at once.
+        internal abstract void Draw(string mod);
     }
 
     // A setting that is on or off; it reads as a bool.
@@ -65,6 +104,12 @@ namespace Keystone
         internal Toggle(string key, string label, bool value, string tip) : base(key, label, tip)
         {
             Value = value;
+        }
+
+        internal override void Draw(string mod)
+        {
+            bool now = GUILayout.Toggle(Value, Label);
+            if (now != Value) Kit.Save(mod, Key, (Value = now).ToString());
         }
 
         public static implicit operator bool(Toggle toggle) => toggle.Value;
@@ -88,6 +133,13 @@ namespace Keystone
             Decimals = decimals;
         }
 
+        internal override void Draw(string mod)
+        {
+            GUILayout.Label((Label + ": " + Value.ToString("F" + Decimals) + " " + Unit).TrimEnd());
+            float now = GUILayout.HorizontalSlider(Value, Min, Max);
+            if (now != Value) Kit.Save(mod, Key, (Value = now).ToString(CultureInfo.InvariantCulture));
+        }
+
         public static implicit operator float(Slider slider) => slider.Value;
     }
 
@@ -97,9 +149,42 @@ namespace Keystone
         public static bool Is(UnityEngine.Object thing, string name) => thing != null && thing.name == name;
     }
 
-    public static class Host
+    // The settings window, kept across scenes: Alt+K shows and hides it.
+    [KSPAddon(KSPAddon.Startup.Instantly, once: true)]
+    public sealed class Host : MonoBehaviour
     {
         // The small text style, for tips and a mod's own panel.
         public static readonly GUIStyle Small = new GUIStyle { fontSize = 11 };
+        bool shown;
+        Rect window = new Rect(40f, 40f, 420f, 0f);
+
+        void Awake() => DontDestroyOnLoad(gameObject);
+
+        void Update()
+        {
+            if ((Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt)) && Input.GetKeyDown(KeyCode.K))
+                shown = !shown;
+        }
+
+        void OnGUI()
+        {
+            if (shown) window = GUILayout.Window(0x4B53, window, Draw, "Keystone");
+        }
+
+        // Each mod: its name and version, its description, each setting with its tip, then its panel.
+        static void Draw(int id)
+        {
+            foreach (Mod mod in Kit.mods.Values)
+            {
+                GUILayout.Label(mod.Name + " " + mod.Version);
+                GUILayout.Label(mod.Description, Small);
+                foreach (Setting setting in mod.Settings)
+                {
+                    setting.Draw(mod.Name);
+                    GUILayout.Label(setting.Tip, Small);
+                }
+                mod.Panel?.Invoke();
+            }
+        }
     }
 }

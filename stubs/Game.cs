@@ -38,8 +38,6 @@ public static class GameEvents
     {
         public A from;
         public B to;
-
-        public FromToAction(A from, B to) { this.from = from; this.to = to; }
     }
 
     public static readonly EventVoid OnGameSettingsWritten = new EventVoid();
@@ -96,30 +94,11 @@ public static class GameSettings
     }
 }
 
-public static class FlightGlobals
-{
-    public static Vessel ActiveVessel;
-}
-
-public sealed class Vessel : MonoBehaviour
-{
-    public Part rootPart;
-}
-
-public sealed class Part : MonoBehaviour
-{
-    public Rigidbody rb;
-}
-
-public static class PauseMenu
-{
-    public static bool exists, isOpen;
-}
-
-public static class HighLogic
-{
-    public static bool LoadedSceneIsFlight;
-}
+public static class FlightGlobals { public static Vessel ActiveVessel; }
+public sealed class Vessel : MonoBehaviour { public Part rootPart; }
+public sealed class Part : MonoBehaviour { public Rigidbody rb; }
+public static class PauseMenu { public static bool exists, isOpen; }
+public static class HighLogic { public static bool LoadedSceneIsFlight; }
 
 // The game's part, as the example and the tests play it.
 public static class Game
@@ -180,17 +159,17 @@ public static class Game
         return c;
     }
 
-    // Leaves the flight: every object of the scene is destroyed.
+    // Leaves the flight: every object of the scene is destroyed, but those marked to be kept.
     public static void LeaveFlight()
     {
-        foreach (GameObject g in GameObject.all.ToArray()) UnityEngine.Object.Destroy(g);
+        foreach (GameObject g in GameObject.all.Except(UnityEngine.Object.kept).ToArray()) UnityEngine.Object.Destroy(g);
         FlightCamera.fetch = null;
         FlightGlobals.ActiveVessel = null;
         HighLogic.LoadedSceneIsFlight = false;
     }
 
     // One frame of dt seconds: the early updates, each behaviour's Update, the late updates, each
-    // camera drawn, then each behaviour's OnGUI.
+    // camera drawn, then each behaviour's OnGUI; the keys pressed for it are let go.
     public static void Frame(float dt)
     {
         Time.unscaledTime += dt;
@@ -209,6 +188,7 @@ public static class Game
         }
         GUILayout.Drawn.Clear();
         Send("OnGUI");
+        Input.Release();
     }
 
     static void Send(string message)

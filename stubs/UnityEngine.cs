@@ -14,15 +14,15 @@ namespace UnityEngine
         public float x, y, z;
 
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-        Vector3(N.Vector3 v) : this(v.X, v.Y, v.Z) { }
-        N.Vector3 N => new N.Vector3(x, y, z);
+        internal Vector3(N.Vector3 v) : this(v.X, v.Y, v.Z) { }
+        internal N.Vector3 n => new N.Vector3(x, y, z);
 
         public static Vector3 zero => default(Vector3);
-        public float magnitude => N.Length();
-        public float sqrMagnitude => N.LengthSquared();
-        public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.N + b.N);
-        public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.N - b.N);
-        public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.N * d);
+        public float magnitude => n.Length();
+        public float sqrMagnitude => n.LengthSquared();
+        public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.n + b.n);
+        public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.n - b.n);
+        public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.n * d);
         public override string ToString() => $"({x:F2}, {y:F2}, {z:F2})";
     }
 
@@ -31,28 +31,23 @@ namespace UnityEngine
         public float x, y, z, w;
 
         Quaternion(N.Quaternion q) { x = q.X; y = q.Y; z = q.Z; w = q.W; }
-        N.Quaternion N => new N.Quaternion(x, y, z, w);
+        N.Quaternion n => new N.Quaternion(x, y, z, w);
 
-        public static Quaternion identity => new Quaternion(System.Numerics.Quaternion.Identity);
+        public static Quaternion identity => new Quaternion(N.Quaternion.Identity);
         // Turns by z about z, then x about x, then y about y, in degrees.
         public static Quaternion Euler(float x, float y, float z) => new Quaternion(
-            System.Numerics.Quaternion.CreateFromYawPitchRoll(y / Mathf.Rad2Deg, x / Mathf.Rad2Deg, z / Mathf.Rad2Deg));
-        public static Quaternion operator *(Quaternion a, Quaternion b) => new Quaternion(a.N * b.N);
-        public static Vector3 operator *(Quaternion q, Vector3 v)
-        {
-            System.Numerics.Vector3 r = System.Numerics.Vector3.Transform(new System.Numerics.Vector3(v.x, v.y, v.z), q.N);
-            return new Vector3(r.X, r.Y, r.Z);
-        }
-        public static Quaternion Inverse(Quaternion q) => new Quaternion(System.Numerics.Quaternion.Inverse(q.N));
+            N.Quaternion.CreateFromYawPitchRoll(y / Mathf.Rad2Deg, x / Mathf.Rad2Deg, z / Mathf.Rad2Deg));
+        public static Quaternion operator *(Quaternion a, Quaternion b) => new Quaternion(a.n * b.n);
+        public static Vector3 operator *(Quaternion q, Vector3 v) => new Vector3(N.Vector3.Transform(v.n, q.n));
+        public static Quaternion Inverse(Quaternion q) => new Quaternion(N.Quaternion.Inverse(q.n));
         public static Quaternion Slerp(Quaternion a, Quaternion b, float t) =>
-            new Quaternion(System.Numerics.Quaternion.Slerp(a.N, b.N, Mathf.Clamp01(t)));
+            new Quaternion(N.Quaternion.Slerp(a.n, b.n, t));
         // The angle in degrees between two turns; turns all but equal are 0 apart.
         public static float Angle(Quaternion a, Quaternion b)
         {
-            float dot = Math.Min(Math.Abs(System.Numerics.Quaternion.Dot(a.N, b.N)), 1f);
+            float dot = Math.Min(Math.Abs(N.Quaternion.Dot(a.n, b.n)), 1f);
             return dot > 0.999999f ? 0f : (float)Math.Acos(dot) * 2f * Mathf.Rad2Deg;
         }
-        public override string ToString() => $"({x:F3}, {y:F3}, {z:F3}, {w:F3})";
     }
 
     public static class Mathf
@@ -63,12 +58,7 @@ namespace UnityEngine
         public static float Min(float a, float b) => Math.Min(a, b);
         public static float Clamp01(float f) => f < 0f ? 0f : f > 1f ? 1f : f;
         // The shortest turn from current to target, in degrees from -180 to 180.
-        public static float DeltaAngle(float current, float target)
-        {
-            float d = (target - current) % 360f;
-            if (d < 0f) d += 360f;
-            return d > 180f ? d - 360f : d;
-        }
+        public static float DeltaAngle(float current, float target) => (float)Math.IEEERemainder(target - current, 360.0);
         // From from to to, eased in and out, as t runs from 0 to 1.
         public static float SmoothStep(float from, float to, float t)
         {
@@ -103,6 +93,10 @@ namespace UnityEngine
             Camera.all.Remove(part as Camera);
             if (part is MonoBehaviour b && MonoBehaviour.live.Remove(b)) b.Send("OnDestroy");
         }
+
+        // Marks an object to be kept when the game leaves a scene.
+        public static void DontDestroyOnLoad(Object o) => kept.Add((GameObject)o);
+        internal static readonly HashSet<GameObject> kept = new HashSet<GameObject>();
 
         public static T FindObjectOfType<T>() where T : MonoBehaviour => MonoBehaviour.live.OfType<T>().FirstOrDefault();
     }
@@ -187,6 +181,57 @@ namespace UnityEngine
         // The text drawn in this frame, a line a control, so a run can read what a window showed.
         public static readonly List<string> Drawn = new List<string>();
 
+        // The player's hand in the window: the next control drawn whose text, or for a slider the
+        // text of the label just before it, starts with a key here is moved to that value.
+        public static readonly Dictionary<string, float> Changes = new Dictionary<string, float>();
+
         public static void Label(string text, GUIStyle style = null) => Drawn.Add(text);
+
+        public static Rect Window(int id, Rect rect, GUI.WindowFunction draw, string title)
+        {
+            Drawn.Add(title);
+            draw(id);
+            return rect;
+        }
+
+        public static bool Toggle(bool value, string text)
+        {
+            Drawn.Add((value ? "[x] " : "[ ] ") + text);
+            return Changed(text, out float to) ? to != 0f : value;
+        }
+
+        public static float HorizontalSlider(float value, float min, float max) =>
+            Changed(Drawn.Last(), out float to) ? Math.Max(min, Math.Min(max, to)) : value;
+
+        static bool Changed(string text, out float to)
+        {
+            string key = Changes.Keys.FirstOrDefault(text.StartsWith);
+            to = key == null ? 0f : Changes[key];
+            return key != null && Changes.Remove(key);
+        }
+    }
+
+    public static class GUI
+    {
+        public delegate void WindowFunction(int id);
+    }
+
+    // Where a window stands; nothing is drawn, so it holds nothing.
+    public struct Rect
+    {
+        public Rect(float x, float y, float width, float height) { }
+    }
+
+    public enum KeyCode { K, LeftAlt, RightAlt }
+
+    public static class Input
+    {
+        static readonly HashSet<KeyCode> held = new HashSet<KeyCode>();
+
+        // Keys a run presses for the next frame: each goes down in it and up at its end.
+        public static void Press(params KeyCode[] keys) => held.UnionWith(keys);
+        internal static void Release() => held.Clear();
+        public static bool GetKey(KeyCode key) => held.Contains(key);
+        public static bool GetKeyDown(KeyCode key) => held.Contains(key);
     }
 }

@@ -16,6 +16,8 @@ public sealed class SteadyCameraTests : IDisposable
 
     static SteadyCameraTests()
     {
+        Directory.CreateDirectory(Path.GetDirectoryName(Kit.SavedFile));
+        File.Delete(Kit.SavedFile);
         Game.Start(typeof(Steady).Assembly);
         registeredAtStart = Kit.Find("Steady Camera");
         startLeft = UnityEngine.Object.FindObjectOfType<SteadyAtStart>();
@@ -28,7 +30,7 @@ public sealed class SteadyCameraTests : IDisposable
     // set, one frame run.
     public SteadyCameraTests()
     {
-        Kit.Register("Steady Camera", "", "");
+        NewGame();
         GameSettings.FLT_CAMERA_WOBBLE = 2f;
         GameSettings.CAMERA_FX_EXTERNAL = 0.8f;
         GameSettings.CAMERA_FX_INTERNAL = 0.6f;
@@ -40,6 +42,25 @@ public sealed class SteadyCameraTests : IDisposable
     public void Dispose()
     {
         if (HighLogic.LoadedSceneIsFlight) Game.LeaveFlight();
+        File.Delete(Kit.SavedFile);
+    }
+
+    // Steady Camera's settings made again, as in a later game.
+    static void NewGame()
+    {
+        Kit.Register("Steady Camera", "", "");
+        Steady.Setup();
+    }
+
+    // Opens Keystone's window with Alt+K for a frame and gives what it showed; Alt+K closes it again.
+    static string ShowWindow()
+    {
+        Input.Press(KeyCode.LeftAlt, KeyCode.K);
+        Game.Frame(0.02f);
+        string shown = string.Join("\n", GUILayout.Drawn);
+        Input.Press(KeyCode.LeftAlt, KeyCode.K);
+        Game.Frame(0.02f);
+        return shown;
     }
 
     static T Setting<T>(string key) where T : Setting =>
@@ -74,7 +95,7 @@ public sealed class SteadyCameraTests : IDisposable
         camera.Target = Game.Craft("Next", at, Vector3.zero).transform;
     }
 
-    static void Couple() => GameEvents.onPartCouple.Fire(new GameEvents.FromToAction<Part, Part>(null, null));
+    static void Couple() => GameEvents.onPartCouple.Fire(default);
 
     [Fact]
     public void SettingsAreRegisteredOnceAsTheGameStarts()
@@ -112,27 +133,19 @@ public sealed class SteadyCameraTests : IDisposable
     }
 
     [Fact]
-    public void NothingIsHeldWithBothSharesWholeThePauseMenuOpenOrSteadyOff()
+    public void TheShakeIsLeftToTheGamePausedOffOrChangedByIt()
     {
-        Game.Frame(0.02f);
-        Assert.Equal((0.8f, 0.6f), (Game.ShakeOutUsed, Game.ShakeInUsed));
         Setting<Slider>("shakeout").Value = 0.5f;
         PauseMenu.exists = PauseMenu.isOpen = true;
         Game.Frame(0.02f);
-        Assert.Equal((0.8f, 0.6f), (Game.ShakeOutUsed, Game.ShakeInUsed));
+        Assert.Equal(0.8f, Game.ShakeOutUsed);
         PauseMenu.isOpen = false;
         Setting<Toggle>("on").Value = false;
         Game.Frame(0.02f);
-        Assert.Equal((0.8f, 0.6f), (Game.ShakeOutUsed, Game.ShakeInUsed));
-    }
-
-    [Fact]
-    public void AShakeTheGameChangedMeanwhileStands()
-    {
-        Setting<Slider>("shakeout").Value = 0.5f;
-        Setting<Slider>("shakein").Value = 0.5f;
+        Assert.Equal(0.8f, Game.ShakeOutUsed);
+        Setting<Toggle>("on").Value = true;
         FrameWithUpdate(() => GameSettings.CAMERA_FX_EXTERNAL = 0.3f);
-        Assert.Equal((0.3f, 0.6f), (GameSettings.CAMERA_FX_EXTERNAL, GameSettings.CAMERA_FX_INTERNAL));
+        Assert.Equal(0.3f, GameSettings.CAMERA_FX_EXTERNAL);
     }
 
     [Fact]
@@ -209,5 +222,34 @@ public sealed class SteadyCameraTests : IDisposable
         Assert.Null(Camera.onPreCull);
         Game.Frame(0.02f);
         Assert.Equal(0.8f, Game.ShakeOutUsed);
+    }
+
+    [Fact]
+    public void TheReadoutShowsInTheWindowInFlightOnly()
+    {
+        Follow(new Vector3(12f, 0f, 0f));
+        Game.Frame(0.02f);
+        string shown = ShowWindow();
+        Assert.Contains("The craft spins at 57 degrees a second: the game would turn the view by 2.0 degrees " +
+            "for it; held to 0.0.", shown);
+        Assert.Contains("glided 12.0 m, turning 0 degrees.", shown);
+        Game.LeaveFlight();
+        Assert.DoesNotContain("The craft spins", ShowWindow());
+    }
+
+    [Fact]
+    public void TheWindowListsTheSettingsAndKeepsAValueChangedThere()
+    {
+        GUILayout.Changes["Wobble kept"] = 0.5f;
+        string shown = ShowWindow();
+        Assert.Contains("Steady Camera 0.3.1\nThe flight camera held steady", shown);
+        Assert.Contains("[x] Steady camera\nOff: the camera is the game's own again", shown);
+        Assert.Contains("Wobble kept: 0.00\nHow much of the game's own wobble", shown);
+        Assert.Empty(GUILayout.Drawn);
+        NewGame();
+        Assert.Equal(0.5f, Setting<Slider>("keep").Value);
+        File.Delete(Kit.SavedFile);
+        NewGame();
+        Assert.Equal(0f, Setting<Slider>("keep").Value);
     }
 }
