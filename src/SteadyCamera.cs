@@ -120,7 +120,7 @@ namespace SteadyCamera
             // The game's wobble setting goes back to the camera unheld.
             if (FlightCamera.fetch != null) FlightCamera.fetch.cameraWobbleSensitivity =
                 GameSettings.FLT_CAMERA_WOBBLE;
-            if (mod != null && mod.Panel == (Action)Readout) mod.Panel = null;
+            if (mod != null && mod.Panel == Readout) mod.Panel = null;
         }
 
         void Update()
