@@ -36,7 +36,7 @@ namespace SteadyCamera
         const float GlideMost = 150f;   // metres glided at most; a longer change of target goes at once
 
         Transform followed;
-        Vector3 lastPivot;
+        Vector3 lastPosition;
         Quaternion lastLook = Quaternion.identity;
         Quaternion glideTurn = Quaternion.identity;
         float glideAge = -1f;
@@ -251,7 +251,7 @@ namespace SteadyCamera
             // the kept place included, not from where the game just put it.
             if (target != followed)
             {
-                Vector3 jump = lastPivot - now;
+                Vector3 jump = lastPosition - now;
                 float turned = Quaternion.Angle(lastLook, look);
                 // a change of what the camera follows, glided over a moment; not over more than
                 // GlideMost metres: then it goes at once
@@ -272,7 +272,7 @@ namespace SteadyCamera
                 glideAge += Mathf.Min(Time.unscaledDeltaTime, 0.1f);
                 if (glideAge >= GlideTime || !on || !glide) glideAge = -1f;
             }
-            lastPivot = now;
+            lastPosition = now;
             lastLook = look;
             lastHdg = c.camHdg;
             lastPitch = c.camPitch;
